@@ -55,6 +55,15 @@ namespace CybeTix.Newsletter
             set { errorMessage = value; }
         }
 
+        /// <summary>
+        /// Mono's WebPart.SetPersonalizationDirty throws NotImplementedException, and Mono has no
+        /// WebPartManager to store the settings; the host page stores the [Personalizable]
+        /// properties after each request instead, so there is nothing to mark here.
+        /// </summary>
+        protected new void SetPersonalizationDirty()
+        {
+        }
+
         protected override void OnInit(EventArgs e)
         {
             base.OnInit(e);

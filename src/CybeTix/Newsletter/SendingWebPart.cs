@@ -803,8 +803,8 @@ namespace CybeTix.Newsletter
 
             //Body
             TableRow trBodyRow = tbGrid.AddRow(new TextLabel("&nbsp;"), label_Newsletter);
-            trBodyRow.Controls.Add(new LayoutCell(ddlNewsletter, lblNewsletter));
-            trBodyRow.Controls.Add(new LayoutCell(new TextLabel("&nbsp;")));
+            trBodyRow.Controls.Add(new ControlCell(ddlNewsletter, lblNewsletter));
+            trBodyRow.Controls.Add(new ControlCell(new TextLabel("&nbsp;")));
 
 
             #region RadioButtonList to switch NewsletterViewMode

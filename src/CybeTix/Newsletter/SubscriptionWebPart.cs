@@ -785,7 +785,7 @@ namespace CybeTix.Newsletter
             try
             {
                 base.CreateChildControls();
-                formLayout = hh();
+                formLayout = CreateFormTable();
                 Controls.Add(formLayout);
 
                 headerLayout = CreateHeaderTable();
@@ -1064,6 +1064,115 @@ namespace CybeTix.Newsletter
         }
 
         /// <summary>
+        /// Builds the form: a row per field of the subscriber subscription view, the group picker
+        /// when the type view is grouped, the newsletter selection and the submit button. Each input
+        /// goes into ControlLookup under its field's internal name, where the submit and the
+        /// connector read it back. On the first request the inputs show the subscriber's values.
+        /// </summary>
+        private LayoutTable CreateFormTable()
+        {
+            Unit[] percent = { Unit.Percentage(1.0),
+                                Unit.Percentage(30.0),
+                                Unit.Percentage(68.0),
+                                Unit.Percentage(1.0) };
+            LayoutTable formTable = new LayoutTable(percent);
+            groupField = DataConnectorInst.GetGroupByField();
+
+            foreach (SPField field in DataConnectorInst.GetSubscriberViewFields())
+            {
+                // Verified and Key are kept by the connector; with directory addresses the submit
+                // takes the user's address, so no Email box is offered.
+                if (SubscriberManager.IsKeyField(field) ||
+                    (field.InternalName == SubscriberManager.EmailColumn && SendingWebPart.UseADEmailExclusively))
+                {
+                    continue;
+                }
+                string value = string.Empty;
+                if (!Page.IsPostBack && SubscriberListItem != null)
+                {
+                    value = MailHelpers.GetFieldValueSafe(field, SubscriberListItem);
+                }
+                WebControl input;
+                if (field is SPFieldChoice)
+                {
+                    DropDownList dropDown = new DropDownList();
+                    foreach (string choice in ((SPFieldChoice)field).Choices)
+                    {
+                        dropDown.Items.Add(new ListItem(choice, choice, true) { Selected = choice == value });
+                    }
+                    input = dropDown;
+                }
+                else
+                {
+                    input = new TextBox() { Text = value };
+                }
+                input.ID = "fld" + field.InternalName;
+                ControlLookup[field.InternalName] = input;
+
+                ControlCell inputCell = new ControlCell(input);
+                if (field.Required)
+                {
+                    RequiredFieldValidator required = new RequiredFieldValidator();
+                    required.ControlToValidate = input.ID;
+                    required.Display = ValidatorDisplay.Dynamic;
+                    required.CssClass = "ms-error";
+                    required.ErrorMessage = string.Format(MailHelpers.GetResourceString("ERR_RequiredFieldEmpty"), field.Title);
+                    inputCell.Controls.Add(required);
+                }
+                if (field.InternalName == SubscriberManager.EmailColumn)
+                {
+                    // The pattern of MailHelpers.IsValidEmail, with both letter cases spelled out
+                    // because the validator matches case-sensitively.
+                    RegularExpressionValidator address = new RegularExpressionValidator();
+                    address.ControlToValidate = input.ID;
+                    address.Display = ValidatorDisplay.Dynamic;
+                    address.CssClass = "ms-error";
+                    address.ValidationExpression = @"^[A-Za-z0-9._%-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,4}$";
+                    address.ErrorMessage = MailHelpers.GetResourceString("ERR_NotValidEmail");
+                    inputCell.Controls.Add(address);
+                }
+                TableRow tr_Field = formTable.AddRow(new TextLabel("&nbsp;"), new TextLabel(field.Title));
+                tr_Field.Controls.Add(inputCell);
+                tr_Field.Controls.Add(new ControlCell(new TextLabel("&nbsp;")));
+            }
+
+            if (groupField != string.Empty)
+            {
+                groupDropDown = new DropDownList();
+                groupDropDown.ID = "ddlGroup";
+                groupDropDown.AutoPostBack = true;
+                groupDropDown.Items.Add(new ListItem(MailHelpers.GetResourceString("LI_AllGroups"), "0"));
+                foreach (string group in DataConnectorInst.GetDistinctFormattedValues(groupField))
+                {
+                    groupDropDown.Items.Add(new ListItem(group, group));
+                }
+                groupDropDown.SelectedIndexChanged += new EventHandler(OnGroupChanged);
+                groupRow = formTable.AddRow(new TextLabel("&nbsp;"), new TextLabel(DataConnectorInst.GetFieldTitle(groupField)), groupDropDown, new TextLabel("&nbsp;"));
+            }
+
+            if (SelectionRenderMode == SelectionRenderMode.DropDown)
+            {
+                newsletterSelection = new ListBox() { SelectionMode = ListSelectionMode.Multiple };
+            }
+            else
+            {
+                newsletterSelection = new CheckBoxList();
+            }
+            newsletterSelection.ID = "newsletterSelection";
+            FillNewsletterSelection(DisplayedItems.All, SiteMode == Mode.Subscription);
+            formTable.AddRow(new TextLabel("&nbsp;"), new TextLabel(MailHelpers.GetResourceString("LB_Newsletters")), newsletterSelection, new TextLabel("&nbsp;"));
+
+            submitButton = new Button();
+            submitButton.ID = "btSubmit";
+            submitButton.CssClass = "ms-ButtonHeightWidth2";
+            submitButton.Text = MailHelpers.GetResourceString("BT_Submit");
+            submitButton.Click += new EventHandler(SubmitSubscription);
+            formTable.AddRow(new TextLabel("&nbsp;"), new TextLabel("&nbsp;"), submitButton, new TextLabel("&nbsp;"));
+
+            return formTable;
+        }
+
+        /// <summary>
         /// Rebuilds the newsletter list from scratch. Selected marks the subscriber's current
         /// subscriptions. With DisplayedItems.Selected only those are added, for the read-only
         /// confirmation view. Forced newsletters are always selected, and with checkboxes they
@@ -1097,7 +1206,7 @@ namespace CybeTix.Newsletter
                     }
                     else
                     {
-                        newsletters = DataConnectorInst.bm(groupField, groupDropDown.SelectedValue);
+                        newsletters = DataConnectorInst.GetItemsByFormattedValue(groupField, groupDropDown.SelectedValue);
                     }
                     break;
                 default:
