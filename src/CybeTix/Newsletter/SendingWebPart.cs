@@ -1108,7 +1108,7 @@ namespace CybeTix.Newsletter
                 string newslettertype = string.Empty;
                 // Looks up the type of the selected newsletter only to write its title into the
                 // log. If no type is found, an empty title is logged.
-                SPListItem newsletter = DataConnectorInst.GetNewsletterTypeById(Convert.ToInt32(ddlNewsletter.SelectedValue));
+                SPListItem newsletter = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
                 if (newsletter != null)
                 {
                     newslettertype = newsletter.GetFormattedValue(SPBuiltInFieldName.Title);
@@ -1146,7 +1146,7 @@ namespace CybeTix.Newsletter
                 string subWebPartWebUrl = SubscriptionWebPartWeb.Url;
 
                 string newslettertype = string.Empty;
-                SPListItem newsletter = DataConnectorInst.GetNewsletterTypeById(Convert.ToInt32(ddlNewsletter.SelectedValue));
+                SPListItem newsletter = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
                 if (newsletter != null)
                 {
                     newslettertype = newsletter.GetFormattedValue(SPBuiltInFieldName.Title);
