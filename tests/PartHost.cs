@@ -41,7 +41,7 @@ namespace CybeTix.Newsletter.Tests
             foreach (Match input in Regex.Matches(lastHtml, "<input[^>]*>"))
             {
                 Dictionary<string, string> a = Attributes(input.Value);
-                if (a.ContainsKey("name") && (a["type"] != "checkbox" || a.ContainsKey("checked")) && a["type"] != "submit" && !a.ContainsKey("disabled"))
+                if (a.ContainsKey("name") && ((a["type"] != "checkbox" && a["type"] != "radio") || a.ContainsKey("checked")) && a["type"] != "submit" && !a.ContainsKey("disabled"))
                 {
                     form[a["name"]] = a.ContainsKey("value") ? a["value"] : string.Empty;
                 }

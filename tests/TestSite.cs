@@ -56,6 +56,11 @@ namespace CybeTix.Newsletter.Tests
             if (firstLoad)
             {
                 Manager.EnsureSchema();
+                // Outside a web application the resources give their keys, and the seeded type's
+                // sender address is its key; an editor gives it a real one.
+                SPListItem type = Item("Newslettertype", 1);
+                type["SenderEmail"] = "news@example.com";
+                type.Update();
             }
             Site.RootWeb.ProvisionPage(SendingPage).SaveChanges(Sending);
         }
