@@ -194,7 +194,7 @@ namespace CybeTix.Newsletter.Tests
             }
         }
 
-        /// Each mail as its headers and its decoded body, in the order they arrived.
+        /// Each mail as its headers and its decoded body, with LF line ends, in the order they arrived.
         internal static string[] All()
         {
             if (!Directory.Exists(Folder))
@@ -226,13 +226,18 @@ namespace CybeTix.Newsletter.Tests
             string body = mail.Substring(split + 2);
             if (Regex.IsMatch(head, "Content-Transfer-Encoding: base64", RegexOptions.IgnoreCase))
             {
-                body = Encoding.UTF8.GetString(Convert.FromBase64String(body.Trim()));
+                body = Encoding.UTF8.GetString(Convert.FromBase64String(body.Trim())).TrimStart('\uFEFF');
             }
             else if (Regex.IsMatch(head, "Content-Transfer-Encoding: quoted-printable", RegexOptions.IgnoreCase))
             {
                 body = Regex.Replace(body.Replace("=\r\n", "").Replace("=\n", ""), "(=[0-9A-F]{2})+", m => Encoding.UTF8.GetString(m.Value.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray()));
             }
-            return head + "\n\n" + body;
+            Match boundary = Regex.Match(head, "boundary=\"?([^\"\\r\\n;]+)");
+            if (boundary.Success)
+            {
+                body = string.Join("\n", body.Split(new[] { "--" + boundary.Groups[1].Value }, StringSplitOptions.None).Select(p => p.Contains("\n\n") ? Decode(p.TrimStart('\r', '\n')) : p));
+            }
+            return (head + "\n\n" + body).Replace("\r\n", "\n");
         }
     }
 }
