@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -8,7 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
-using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Linq;
 using CybeTix.Newsletter;
@@ -153,25 +151,6 @@ namespace CybeTix.Newsletter.Tests
         internal string[] Log()
         {
             return Web.Lists["Log"].Items.Cast<SPListItem>().Select(i => i.GetFormattedValue("Title") + " " + i.GetFormattedValue("Email")).ToArray();
-        }
-
-        /// The form's inputs, as the subscription form hands them on.
-        internal static Hashtable Form(string email)
-        {
-            Hashtable form = new Hashtable();
-            form["Email"] = new TextBox { Text = email };
-            return form;
-        }
-
-        /// The newsletter types of the selection, the given ones checked.
-        internal static ListItemCollection Selection(params SPListItem[] types)
-        {
-            ListItemCollection items = new ListItemCollection();
-            foreach (SPListItem type in types)
-            {
-                items.Add(new ListItem(type.GetFormattedValue("Title"), type.ID.ToString()) { Selected = true });
-            }
-            return items;
         }
     }
 

@@ -7,7 +7,6 @@ namespace Microsoft.SharePoint.Administration
 {
     public enum SPServerRole
     {
-        Invalid,
         WebFrontEnd,
         Application,
         SingleServer

@@ -310,11 +310,6 @@ namespace Microsoft.SharePoint
                 XElement.Parse("<Query>" + strQuery + "</Query>"));
             lock (ContentDatabase.Sync)
             {
-                if (bMakeViewDefault)
-                {
-                    list.Element.Elements("View").Attributes("Default").Remove();
-                    view.SetAttributeValue("Default", true);
-                }
                 list.Element.Add(view);
                 ContentDatabase.Save();
             }
