@@ -173,14 +173,15 @@ namespace CybeTix.Newsletter.Tests
             }
         }
 
-        /// Each mail as its headers and its decoded body, with LF line ends, in the order they arrived.
+        /// Each mail as its headers and its decoded body, with LF line ends, in the order they arrived
+        /// (the server numbers its deliveries with Q in the file names).
         internal static string[] All()
         {
             if (!Directory.Exists(Folder))
             {
                 return new string[0];
             }
-            return Directory.GetFiles(Folder).OrderBy(f => File.GetLastWriteTimeUtc(f)).ThenBy(f => f).Select(f => Decode(File.ReadAllText(f))).ToArray();
+            return Directory.GetFiles(Folder).OrderBy(f => int.Parse(Regex.Match(Path.GetFileName(f), "Q(\\d+)").Groups[1].Value)).Select(f => Decode(File.ReadAllText(f))).ToArray();
         }
 
         /// Waits up to ten seconds for the count of mails, for sendings on the background thread.
