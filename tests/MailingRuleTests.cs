@@ -118,11 +118,11 @@ namespace CybeTix.Newsletter.Tests
         }
 
         [Fact]
-        public void LayoutRowsMergeRepeatedControlsAndIndexWidthsByCellPosition()
+        public void LayoutRowsMergeRepeatedControlsAndIndexWidthsByColumn()
         {
             LayoutTable table = new LayoutTable(new[] { Unit.Pixel(10), Unit.Pixel(20), Unit.Pixel(30) });
             Label a = new Label(), b = new Label();
-            table.SetAlignments(new[] { HorizontalAlign.Left, HorizontalAlign.Right });
+            table.SetAlignments(new[] { HorizontalAlign.Left, HorizontalAlign.Center, HorizontalAlign.Right });
 
             TableRow row = table.AddRow(a, a, b);
             TableRow next = table.AddRow(new Label(), new Label());
@@ -132,7 +132,7 @@ namespace CybeTix.Newsletter.Tests
             Assert.Equal(Unit.Empty, row.Cells[0].Width);
             Assert.Equal(HorizontalAlign.Left, row.Cells[0].HorizontalAlign);
             Assert.Equal(1, row.Cells[1].ColumnSpan);
-            Assert.Equal(Unit.Pixel(20), row.Cells[1].Width);
+            Assert.Equal(Unit.Pixel(30), row.Cells[1].Width);
             Assert.Equal(HorizontalAlign.Right, row.Cells[1].HorizontalAlign);
             Assert.Same(b, row.Cells[1].Controls[0]);
             Assert.Equal(HorizontalAlign.NotSet, next.Cells[0].HorizontalAlign);

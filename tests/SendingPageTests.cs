@@ -107,17 +107,17 @@ namespace CybeTix.Newsletter.Tests
         {
             TestSite site = new TestSite();
             SPListItem type = site.Item("Newslettertype", 1);
-            SPListItem subscriber = site.Add("Subscriber", "Email", "vera@example.com", "Salutation", "Ms.", "Key", "0123456789abcdef");
+            SPListItem subscriber = site.Add("Subscriber", "Email", "vera@example.com", "Salutation", "Ms. <i>V</i>", "Key", "0123456789abcdef");
             SPListItem newsletter = site.Add("Newsletter", "Title", "Issue", "Subject", "Issue [Title]", "BodyTEXT", "Hello [Salutation] [Email]\r\nBye", "BodyHTML", "<p>Hello [Salutation]</p>",
                 site.Sending.TypedeclarationLookupFieldID, type.ID);
             page.Get(TestSite.SendingPage, "admin");
 
             string html = page.Post("admin", "btPreviewTEXT", "ddlNewsletter", newsletter.ID.ToString());
-            Assert.Contains("<b>Issue FIELD_NewslettertypeTitle_DEFAULT1</b><br/><br/>Hello Ms. vera@example.com<br/>Bye<br/>Edit your subscription: " + TestSite.SubscriptionPage + "?mode=edit&key=0123456789abcdef"
+            Assert.Contains("<b>Issue FIELD_NewslettertypeTitle_DEFAULT1</b><br/><br/>Hello Ms. &lt;i&gt;V&lt;/i&gt; vera@example.com<br/>Bye<br/>Edit your subscription: " + TestSite.SubscriptionPage + "?mode=edit&key=0123456789abcdef"
                 + " - Unsubscribe: " + TestSite.SubscriptionPage + "?mode=unsubscribe&key=0123456789abcdef&id=" + type.ID, html);
 
             html = page.Post("admin", "btPreviewHTML", "ddlNewsletter", newsletter.ID.ToString());
-            Assert.Contains("<p>Hello Ms.</p><br/>Edit your subscription: <a href=\"" + TestSite.SubscriptionPage + "?mode=edit&key=0123456789abcdef\">EditSubscription</a>", html);
+            Assert.Contains("<p>Hello Ms. &lt;i&gt;V&lt;/i&gt;</p><br/>Edit your subscription: <a href=\"" + TestSite.SubscriptionPage + "?mode=edit&key=0123456789abcdef\">EditSubscription</a>", html);
 
             subscriber.Delete();
             Assert.Contains("ERR_NoPreviewPossible", page.Post("admin", "btPreviewHTML"));

@@ -26,7 +26,6 @@ namespace CybeTix.Newsletter
                 if (this.spWeb == null)
                 {
                     this.spWeb = SPControl.GetContextWeb(this.Context);
-                    this.spWeb.AllowUnsafeUpdates = true;
                 }
                 return this.spWeb;
             }

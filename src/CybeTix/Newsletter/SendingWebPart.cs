@@ -38,6 +38,12 @@ namespace CybeTix.Newsletter
         /// </summary>
         private static string errorMessageSendingThread = string.Empty;
 
+        /// <summary>
+        /// Guards the check and the set of the running flag, so that two clicks cannot both start
+        /// a sending.
+        /// </summary>
+        private static readonly object sendingThreadLock = new object();
+
         protected bool SendingThreadRunning
         {
             get { return sendingThreadRunning; }
@@ -197,6 +203,11 @@ namespace CybeTix.Newsletter
         /// private member: dataconnector instance
         ///</summary>
         private SubscriberManager dataConnector = null;
+
+        /// <summary>
+        /// Set when this instance started the sending thread, which then owns the connector.
+        /// </summary>
+        private bool sendingThreadStarted = false;
 
         ///<summary>
         /// dataconnector instance
@@ -994,8 +1005,9 @@ namespace CybeTix.Newsletter
         {
             base.OnUnload(e);
 
-            // Only disposed if the connector was actually created during this request.
-            if (dataConnector != null)
+            // Only disposed if the connector was actually created during this request and not
+            // handed on to the sending thread.
+            if (dataConnector != null && !sendingThreadStarted)
             {
                 dataConnector.DisposeElevatedWeb();
             }
@@ -1156,17 +1168,23 @@ namespace CybeTix.Newsletter
                 // started.
                 DataConnectorInst.LogSendingEventShort(LogEvent.CommandSendToSubscriber, SPWeb.CurrentUser, ddlNewsletter.SelectedItem.Text, newslettertype, Page.Request.UserHostAddress);
 
-                if (!SendingThreadRunning)
+                lock (sendingThreadLock)
                 {
-                    SendingThreadRunning = true;
-                    Thread thread = new Thread(new ParameterizedThreadStart(SendSubscribers));
-                    // The new thread would otherwise run with default cultures. These are copied
-                    // so resource strings and formatting follow the editor's request.
-                    thread.CurrentCulture = CultureInfo.CurrentCulture;
-                    thread.CurrentUICulture = CultureInfo.CurrentUICulture;
-                    // The selected id is passed as a string because the thread must not read the
-                    // drop-down, which belongs to the request.
-                    thread.Start(ddlNewsletter.SelectedValue);
+                    if (!SendingThreadRunning)
+                    {
+                        SendingThreadRunning = true;
+                        Thread thread = new Thread(new ParameterizedThreadStart(SendSubscribers));
+                        // The new thread would otherwise run with default cultures. These are
+                        // copied so resource strings and formatting follow the editor's request.
+                        thread.CurrentCulture = CultureInfo.CurrentCulture;
+                        thread.CurrentUICulture = CultureInfo.CurrentUICulture;
+                        // The thread goes on using the connector after this request has ended, so
+                        // it disposes the connector's elevated web itself.
+                        sendingThreadStarted = true;
+                        // The selected id is passed as a string because the thread must not read
+                        // the drop-down, which belongs to the request.
+                        thread.Start(ddlNewsletter.SelectedValue);
+                    }
                 }
             }
             catch (Exception oEx)
@@ -1199,10 +1217,8 @@ namespace CybeTix.Newsletter
                     tbPreview.AddRow(new TextLabel("&nbsp"), new TextLabel("&nbsp"), new TextLabel("&nbsp"));
 
                     lbl.CssClass = "ms-vb";
-                    // The compiled text is HTML-decoded so that encoded markup from the list field
-                    // renders as HTML in the label.
                     lbl.Text =
-                        HttpUtility.HtmlDecode(CompileNewsletter(Convert.ToInt32(ddlNewsletter.SelectedValue), NewsletterFormat.HTML, DataConnectorInst.GetFirstSubscriber()));
+                        CompileNewsletter(Convert.ToInt32(ddlNewsletter.SelectedValue), NewsletterFormat.HTML, DataConnectorInst.GetFirstSubscriber());
 
                     tbPreview.AddRow(new TextLabel("&nbsp"), lbl, new TextLabel("&nbsp"));
 
@@ -1376,7 +1392,9 @@ namespace CybeTix.Newsletter
             }
             else
             {
-                newsletter += Newsletter.GetFormattedValue("BodyHTML");
+                // Only the HTML body is decoded, so that its markup renders as HTML; the other
+                // values, placeholders included, stay encoded text.
+                newsletter += HttpUtility.HtmlDecode(Newsletter.GetFormattedValue("BodyHTML"));
             }
 
             if (Newslettertype.Fields.ContainsField("Footnote"))
@@ -1449,6 +1467,7 @@ namespace CybeTix.Newsletter
 
             // Outside the try so the flag is cleared on success and failure alike.
             SendingThreadRunning = false;
+            DataConnectorInst.DisposeElevatedWeb();
         }
 
         /// <summary>

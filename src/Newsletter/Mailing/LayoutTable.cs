@@ -57,11 +57,10 @@ namespace Newsletter.Mailing
 					if (colAlign.Length > 0)
 						tableCell.HorizontalAlign = colAlign[colnumber];
 					if (colWrap.Length > 0)
-						tableCell.Wrap = ! colWrap[colnumber];
+						tableCell.Wrap = colWrap[colnumber];
 					tr.Controls.Add(tableCell);
-					// Advances by one per cell and not by span, so the arrays are indexed by cell
-					// position.
-					colnumber ++;
+					// Advances by the cell's span, so the arrays are indexed by logical column.
+					colnumber += count;
 					count = 1;
 				}
 				else
@@ -79,7 +78,7 @@ namespace Newsletter.Mailing
 				if (colAlign.Length > 0)
 					tableCell.HorizontalAlign = colAlign[colnumber];
 				if (colWrap.Length > 0)
-					tableCell.Wrap = ! colWrap[colnumber];
+					tableCell.Wrap = colWrap[colnumber];
 				tr.Controls.Add(tableCell);
 			}
 			// Alignments apply to one row only and get reset here, while wrap flags stay in

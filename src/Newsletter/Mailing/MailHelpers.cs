@@ -145,8 +145,11 @@ namespace Newsletter.Mailing
 			try 
 			{
 				// This resolves the web that holds the page at the given url; any failure yields
-				// null.
-				return s.RootWeb.GetLimitedWebPartManager(name, PersonalizationScope.Shared).Web;
+				// null. The manager is released; the web it hands out stays open.
+				using (SPLimitedWebPartManager manager = s.RootWeb.GetLimitedWebPartManager(name, PersonalizationScope.Shared))
+				{
+					return manager.Web;
+				}
 			} 
 			catch (Exception) 
 			{

@@ -188,7 +188,10 @@ namespace Newsletter.Mailing
 
 					// remember the sending at the subscriber
 					SPFieldLookupValueCollection sendings = (SPFieldLookupValueCollection)subscriber[DataConnectorInst.SendingsLookupFieldID];
-					// If the subscriber has no sendings value, nothing is recorded for it.
+					// A stored subscriber without sendings yet starts an empty collection. The
+					// editor's own copies are new items (ID 0); they have no value and are not saved.
+					if (sendings == null && subscriber.ID > 0)
+						sendings = new SPFieldLookupValueCollection();
 					if (sendings != null)
 					{
 						subscriber.Web.AllowUnsafeUpdates = true;
@@ -212,6 +215,9 @@ namespace Newsletter.Mailing
 						DataConnectorInst.WriteSendingLog(LogEvent.NewsletterSent, string.Empty, newsletter.GetFormattedValue("Title"), typeTitles, string.Empty, subscriber.GetFormattedValue("Email"), subscriber.GetFormattedValue("Format"));
 					}
 				}
+				// Releases the attachment streams and the connection.
+				message.Dispose();
+				smtpClient.Dispose();
 			}
 
 			if (isFinalSending)

@@ -76,8 +76,8 @@ namespace Newsletter.Mailing
         }
         /// <summary>
         /// Returns the same web opened under elevated privileges, so reads and writes succeed for
-        /// users without rights on the lists. Only the SPWeb is kept; the SPSite in the delegate is
-        /// disposed, and the web is released through DisposeElevatedWeb.
+        /// users without rights on the lists. The SPSite opened in the delegate is kept with it, since
+        /// disposing it would close the web, and both are released through DisposeElevatedWeb.
         /// </summary>
         protected SPWeb SendingWebPartWebEP
         {
@@ -96,10 +96,8 @@ namespace Newsletter.Mailing
                         SPSecurity.RunWithElevatedPrivileges(
                             delegate()
                             {
-                                using (SPSite epSite = new SPSite(SendingWebPartWeb.Site.ID))
-                                {
-                                    elevatedWeb = epSite.OpenWeb(SendingWebPartWeb.ID);
-                                }
+                                elevatedSite = new SPSite(SendingWebPartWeb.Site.ID);
+                                elevatedWeb = elevatedSite.OpenWeb(SendingWebPartWeb.ID);
                             }
                         );
                     }
@@ -516,28 +514,31 @@ namespace Newsletter.Mailing
             }
         }
         private SPWeb elevatedWeb = null;
+        private SPSite elevatedSite = null;
         private SPView newsletterTypeSubscriptionView = null;
         private SPView subscriberSubscriptionView = null;
         /// <summary>
-        /// Unsafe updates stay enabled on the given web for the lifetime of this manager. Methods
-        /// that call Update without toggling the flag, such as FindOrCreateSubscriptionVerified,
-        /// depend on this.
+        /// Unsafe updates are not enabled here; each method that saves switches the flag on around
+        /// its own update.
         /// </summary>
         internal SubscriberManager(SPWeb epw, SendingWebPart sewp)
         {
             web = epw;
-            web.AllowUnsafeUpdates = true;
             sendingWebPart = sewp;
         }
         /// <summary>
-        /// Must be called by the owner once it is done. The elevated web is created lazily and is
-        /// not disposed anywhere else.
+        /// Must be called by the owner once it is done. The elevated web and its site are created
+        /// lazily and are not disposed anywhere else.
         /// </summary>
         internal void DisposeElevatedWeb()
         {
             if (elevatedWeb != null)
             {
                 elevatedWeb.Dispose();
+            }
+            if (elevatedSite != null)
+            {
+                elevatedSite.Dispose();
             }
         }
         /// <summary>
@@ -1140,8 +1141,8 @@ namespace Newsletter.Mailing
                 {
                     if (commonField is SPFieldLookup)
                     {
-                        SPFieldLookupValueCollection valuesTo = new SPFieldLookupValueCollection(To[commonField.Id].ToString());
-                        SPFieldLookupValueCollection valuesFrom = new SPFieldLookupValueCollection(from[commonField.Id].ToString());
+                        SPFieldLookupValueCollection valuesTo = new SPFieldLookupValueCollection(Convert.ToString(To[commonField.Id]));
+                        SPFieldLookupValueCollection valuesFrom = new SPFieldLookupValueCollection(Convert.ToString(from[commonField.Id]));
                         foreach (SPFieldLookupValue valueFrom in valuesFrom)
                         {
                             if (!valuesTo.Contains(valueFrom))
@@ -1215,7 +1216,7 @@ namespace Newsletter.Mailing
                 }
 
             }
-            SPFieldLookupValueCollection values = (SPFieldLookupValueCollection)subscriber[this.SubscriptionLookupFieldID];
+            SPFieldLookupValueCollection values = (SPFieldLookupValueCollection)subscriber[this.SubscriptionLookupFieldID] ?? new SPFieldLookupValueCollection();
             foreach (ListItem item in CheckboxlistItems)
             {
                 bool found = false;
@@ -1382,8 +1383,6 @@ namespace Newsletter.Mailing
             {
                 query.Query = "<Where><And><And><Eq><FieldRef Name='Email'/><Value Type='Text'>" + SecurityElement.Escape(tbEmail.Text) + "</Value></Eq><Eq><FieldRef Name='Verified'/><Value Type='Boolean'>1</Value></Eq></And><Eq><FieldRef Name='Key'/><Value Type='Text'>" + SecurityElement.Escape(userKey) + "</Value></Eq></And></Where>";
             }
-            // The update has no unsafe-updates toggle of its own and relies on the flag set in the
-            // constructor.
             foundSubscribers = SubscriberSPList.GetItems(query);
             if (foundSubscribers.Count == 0)
             {
@@ -1459,7 +1458,9 @@ namespace Newsletter.Mailing
                 }
             }
             newsubscriber[this.SubscriptionLookupFieldID] = values;
+            newsubscriber.Web.AllowUnsafeUpdates = true;
             newsubscriber.Update();
+            newsubscriber.Web.AllowUnsafeUpdates = false;
             return newsubscriber;
         }
         /// <summary>
@@ -1477,8 +1478,8 @@ namespace Newsletter.Mailing
         /// </summary>
         internal void LogSubscriptionDifferences(SPListItem oldSubscriber, SPListItem newSubscriber, SPUser user, string IPAddress)
         {
-            SPFieldLookupValueCollection oldSubscriptions = (SPFieldLookupValueCollection)oldSubscriber[this.SubscriptionLookupFieldID];
-            SPFieldLookupValueCollection newSubscriptions = (SPFieldLookupValueCollection)newSubscriber[this.SubscriptionLookupFieldID];
+            SPFieldLookupValueCollection oldSubscriptions = (SPFieldLookupValueCollection)oldSubscriber[this.SubscriptionLookupFieldID] ?? new SPFieldLookupValueCollection();
+            SPFieldLookupValueCollection newSubscriptions = (SPFieldLookupValueCollection)newSubscriber[this.SubscriptionLookupFieldID] ?? new SPFieldLookupValueCollection();
             foreach (SPFieldLookupValue oldSubscription in oldSubscriptions)
             {
                 SPFieldLookupValue soldSubscription = oldSubscription;
@@ -1545,7 +1546,7 @@ namespace Newsletter.Mailing
         internal IList<SPField> GetNewsletterTypeViewFields()
         {
             IList<SPField> NewsletterTypeFields = new List<SPField>();
-            foreach (string fieldname in this.SubscriberSubscriptionViewEP.ViewFields)
+            foreach (string fieldname in this.NewslettertypeSubscriptionViewEP.ViewFields)
             {
                 NewsletterTypeFields.Add(this.NewsletterTypeSPList.Fields.GetField(fieldname));
             }
@@ -1889,7 +1890,7 @@ namespace Newsletter.Mailing
             SPField Typedeclaration = fc[this.TypedeclarationLookupFieldID];
             if (!Typedeclaration.Required)
             {
-                throw new SubscriberErrors.FieldValidationException(this.NewsletterTypeSPList.Title, MailHelpers.GetResourceString("FIELD_NewsletterTypedeclaration"), "Required", "true");
+                throw new SubscriberErrors.FieldValidationException(this.NewsletterSPList.Title, MailHelpers.GetResourceString("FIELD_NewsletterTypedeclaration"), "Required", "true");
             }
         }
 
