@@ -111,9 +111,9 @@ namespace Newsletter.Mailing
 		internal static string CreateRandomKey() 
 		{
 			string newUnifillKey = Guid.NewGuid().ToString().Replace("-", "");
-			// A GUID without dashes has 32 hex characters, so taking 16 from index 5 always fits
-			// and yields a key of KeyLength.
-			return newUnifillKey.Substring(5,16);
+			// A GUID without dashes has 32 hex characters, so taking KeyLength (16) of them from
+			// index 5 always fits.
+			return newUnifillKey.Substring(5, KeyLength);
 		}
 
 		internal static string ValidateKey(string input) 
@@ -121,7 +121,7 @@ namespace Newsletter.Mailing
 			if (input == null) return null;
 			// Null stays null, while a wrong length gives an empty string, so callers can tell a
 			// missing key from an invalid one.
-			if (input.Trim().Length == 16) return input.Trim(); else return string.Empty;
+			if (input.Trim().Length == KeyLength) return input.Trim(); else return string.Empty;
 		}
 						
 		/// returns the string representation of a SPField of a SPListItem
@@ -162,7 +162,7 @@ namespace Newsletter.Mailing
 		internal static string BuildUnsubscribeUrl(string urlOfMetaWebPart, SPListItem spListItemSubscriber, int newsLetterId) 
 		{
 			// The mode is the lowered enum name, so it round-trips through ParseExecutionMode.
-			return string.Format("{0}?mode={1}&key={2}&id={3}", urlOfMetaWebPart, ( (ExecutionMode) ExecutionMode.Unsubscribe).ToString().ToLower(), spListItemSubscriber.GetFormattedValue("Key"), newsLetterId);
+			return string.Format("{0}?mode={1}&key={2}&id={3}", urlOfMetaWebPart, ExecutionMode.Unsubscribe.ToString().ToLower(), spListItemSubscriber.GetFormattedValue("Key"), newsLetterId);
 		}
 
 		/// href in such a way that the LoginPage opens with the subscriber information for unsunscription
@@ -174,7 +174,7 @@ namespace Newsletter.Mailing
 		/// Url of the ascax file of the webpart with the parameters = "Edit"
 		internal static string BuildEditUrl(string urlOfMetaWebPart, SPListItem spListItemSubscriber) 
 		{
-			return string.Format("{0}?mode={1}&key={2}", urlOfMetaWebPart, ((ExecutionMode)ExecutionMode.Edit).ToString().ToLower(), spListItemSubscriber.GetFormattedValue("Key"));
+			return string.Format("{0}?mode={1}&key={2}", urlOfMetaWebPart, ExecutionMode.Edit.ToString().ToLower(), spListItemSubscriber.GetFormattedValue("Key"));
 		}
 
 		/// href in such a way that the LoginPage opens with the subscriber information for profile editing
@@ -186,7 +186,7 @@ namespace Newsletter.Mailing
 		/// Url of the ascax file of the webpart with the parameters = "Activate"
 		internal static string BuildActivateUrl(string urlOfMetaWebPart, SPListItem spListItemSubscriber) 
 		{
-			return string.Format("{0}?mode={1}&key={2}", urlOfMetaWebPart, ((ExecutionMode)ExecutionMode.Activate).ToString().ToLower(), spListItemSubscriber.GetFormattedValue("Key"));
+			return string.Format("{0}?mode={1}&key={2}", urlOfMetaWebPart, ExecutionMode.Activate.ToString().ToLower(), spListItemSubscriber.GetFormattedValue("Key"));
 		}
 
 		/// href in such a way that the LoginPage opens with the subscriber information for activation
@@ -215,7 +215,7 @@ namespace Newsletter.Mailing
 			{
 				// GetField throws ArgumentException for an unknown name, and that is taken to mean
 				// the field is absent.
-				SPField spField = spList.Fields.GetField(StripBrackets(spFieldName));
+				spList.Fields.GetField(StripBrackets(spFieldName));
 				return true; 
 			} 
 			catch (ArgumentException) 
@@ -229,10 +229,10 @@ namespace Newsletter.Mailing
 		{
 			// Each bracketed token is replaced by its value from the first item that has such a
 			// field; unknown tokens stay as they are.
-			MatchCollection matches = System.Text.RegularExpressions.Regex.Matches(inputText, @"\[[^\]]*\]");
+			MatchCollection matches = Regex.Matches(inputText, @"\[[^\]]*\]");
 			foreach (Match m in matches)
 			{
-				inputText = inputText.Replace(m.Value.ToString(), GetPlaceholderValue(m.Value, itemArray));
+				inputText = inputText.Replace(m.Value, GetPlaceholderValue(m.Value, itemArray));
 			}
 			// NewLine tokens are turned into CRLF last, after every other placeholder has been
 			// replaced.
