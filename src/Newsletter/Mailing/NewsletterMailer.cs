@@ -67,11 +67,11 @@ namespace Newsletter.Mailing
 
 			SPListItem newsletter = DataConnectorInst.GetNewsletterById(newsletterId);
 			if (newsletter == null)
-				throw new Exception(string.Format(MailHelpers.GetResourceString("ERR_NewsletterNotFound")));
+				throw new Exception(MailHelpers.GetResourceString("ERR_NewsletterNotFound"));
 
 			SPListItem newsletterType = DataConnectorInst.GetNewsletterTypeOfItem(newsletter);
 			if (newsletterType == null)
-				throw new Exception(string.Format(MailHelpers.GetResourceString("ERR_NewsletterWithoutType")));
+				throw new Exception(MailHelpers.GetResourceString("ERR_NewsletterWithoutType"));
 
 			IList<SPListItem> newsletterTypes = DataConnectorInst.GetNewsletterTypesOfItem(newsletter);
 			string typeTitles = string.Empty;
@@ -168,7 +168,7 @@ namespace Newsletter.Mailing
 					foreach (string placeholder in subscriberPlaceholders)
 						message.Body = message.Body.Replace(placeholder, MailHelpers.GetPlaceholderValue(placeholder, subscriber));
 
-					if (subscriber.GetFormattedValue("Format") == "TEXT")
+					if (isText)
 					{
 						// Text mails get bare urls, HTML mails get anchors with localized link
 						// text.
