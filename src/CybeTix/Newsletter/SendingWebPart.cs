@@ -763,7 +763,7 @@ namespace CybeTix.Newsletter
         private RadioButtonList rblNewsletterViewMode;
 
         private Button btSubmit;
-        private Button btSendAnonymousSubscriber;
+        private Button btSendTestSubscriber;
         private Button btPreviewHTML;
         private Button btPreviewTEXT;
 
@@ -809,7 +809,7 @@ namespace CybeTix.Newsletter
             ddlNewsletter.AutoPostBack = true;
             ddlNewsletter.ID = "ddlNewsletter";
             // The list starts in "not sent" mode, which matches the radio item preselected below.
-            SendAnonymousNewslettertypeDropDown(ddlNewsletter, NewsletterViewMode.NotSent);
+            FillNewsletterDropDown(ddlNewsletter, NewsletterViewMode.NotSent);
 
 
             //Body
@@ -860,25 +860,25 @@ namespace CybeTix.Newsletter
             btPreviewHTML.Text = MailHelpers.GetResourceString("BT_PreviewHTML");
             btPreviewHTML.Click += new EventHandler(SendingWebPart_PreviewHTMLClick);
 
-            btSendAnonymousSubscriber = new Button();
+            btSendTestSubscriber = new Button();
             // Full sending and test sending both ask for confirmation in the browser. The resource
             // text goes into a single-quoted script string.
-            btSendAnonymousSubscriber.OnClientClick = "return confirm('" + MailHelpers.GetResourceString("CONFIRM_SendNewsletter") + "');";
-            btSendAnonymousSubscriber.ID = "btSendTestSubscriber";
-            btSendAnonymousSubscriber.CssClass = "ms-ButtonHeightWidth2";
+            btSendTestSubscriber.OnClientClick = "return confirm('" + MailHelpers.GetResourceString("CONFIRM_SendNewsletter") + "');";
+            btSendTestSubscriber.ID = "btSendTestSubscriber";
+            btSendTestSubscriber.CssClass = "ms-ButtonHeightWidth2";
             // Long labels are cut to fit the button. Example: a 30-character label shows its first
             // 18 characters plus "..." (21 in all), and the full text moves to the tooltip. Labels
             // up to 23 characters are shown whole.
             if (MailHelpers.GetResourceString("BT_SendTestSubscriber").Length > 23)
             {
-                btSendAnonymousSubscriber.Text = MailHelpers.GetResourceString("BT_SendTestSubscriber").Substring(0, 18) + "...";
-                btSendAnonymousSubscriber.ToolTip = MailHelpers.GetResourceString("BT_SendTestSubscriber");
+                btSendTestSubscriber.Text = MailHelpers.GetResourceString("BT_SendTestSubscriber").Substring(0, 18) + "...";
+                btSendTestSubscriber.ToolTip = MailHelpers.GetResourceString("BT_SendTestSubscriber");
             }
             else
             {
-                btSendAnonymousSubscriber.Text = MailHelpers.GetResourceString("BT_SendTestSubscriber");
+                btSendTestSubscriber.Text = MailHelpers.GetResourceString("BT_SendTestSubscriber");
             }
-            btSendAnonymousSubscriber.Click += new EventHandler(SendingWebPart_btSendAnonymousSubscriberClick);
+            btSendTestSubscriber.Click += new EventHandler(SendingWebPart_btSendTestSubscriberClick);
 
             btSubmit = new Button();
             btSubmit.ID = "btSubmit";
@@ -898,7 +898,7 @@ namespace CybeTix.Newsletter
             }
 
             tbButtons.SetAlignments(new HorizontalAlign[] { HorizontalAlign.Left, HorizontalAlign.Center, HorizontalAlign.Center, HorizontalAlign.Right });
-            tbButtons.AddRow(btPreviewTEXT, btPreviewHTML, btSendAnonymousSubscriber, btSubmit);
+            tbButtons.AddRow(btPreviewTEXT, btPreviewHTML, btSendTestSubscriber, btSubmit);
 
             // drop table into the small row
             tbGrid.AddRow(new TextLabel("&nbsp;"), tbButtons, tbButtons, new TextLabel("&nbsp;")).Height =
@@ -936,7 +936,7 @@ namespace CybeTix.Newsletter
                 btSubmit.Visible = false;
                 btPreviewTEXT.Visible = false;
                 btPreviewHTML.Visible = false;
-                btSendAnonymousSubscriber.Visible = false;
+                btSendTestSubscriber.Visible = false;
                 lblNewsletter.Text = string.Empty;
 
                 // The placeholder is added only after the check above. On the next postback it is
@@ -951,7 +951,7 @@ namespace CybeTix.Newsletter
                 btSubmit.Visible = true;
                 btPreviewTEXT.Visible = true;
                 btPreviewHTML.Visible = true;
-                btSendAnonymousSubscriber.Visible = true;
+                btSendTestSubscriber.Visible = true;
                 // Full sending cannot be started again while a background send is running anywhere
                 // in the application domain. Previews and test sends stay available.
                 btSubmit.Enabled = !SendingThreadRunning;
@@ -994,7 +994,7 @@ namespace CybeTix.Newsletter
             {
                 writer.AddAttribute(HtmlTextWriterAttribute.Align, "right");
                 writer.RenderBeginTag(HtmlTextWriterTag.Div);
-                writer.Write(Version + " - Version 1.1.0.5");
+                writer.Write(Version + " - " + ComponentVersion);
                 writer.RenderEndTag();
             }
 
@@ -1096,41 +1096,41 @@ namespace CybeTix.Newsletter
             // Any value other than the two modes leaves the drop-down as it is.
             if (rbl.SelectedValue == NewsletterViewMode.All.ToString())
             {
-                SendAnonymousNewslettertypeDropDown(ddlNewsletter, NewsletterViewMode.All);
+                FillNewsletterDropDown(ddlNewsletter, NewsletterViewMode.All);
             }
             else
             {
                 if (rbl.SelectedValue == NewsletterViewMode.NotSent.ToString())
                 {
-                    SendAnonymousNewslettertypeDropDown(ddlNewsletter, NewsletterViewMode.NotSent);
+                    FillNewsletterDropDown(ddlNewsletter, NewsletterViewMode.NotSent);
                 }
 
             }
         }
 
         /// <summary>
-        /// called when btSendAnonymousSubscriber clicked
+        /// called when btSendTestSubscriber clicked
         /// </summary>
         /// <param name="sender">Button</param>
         /// <param name="e">Click event</param>
-        private void SendingWebPart_btSendAnonymousSubscriberClick(object sender, EventArgs e)
+        private void SendingWebPart_btSendTestSubscriberClick(object sender, EventArgs e)
         {
             try
             {
                 string newslettertype = string.Empty;
                 // Looks up the type of the selected newsletter only to write its title into the
                 // log. If no type is found, an empty title is logged.
-                SPListItem newsletter = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
-                if (newsletter != null)
+                SPListItem newsletterType = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
+                if (newsletterType != null)
                 {
-                    newslettertype = newsletter.GetFormattedValue(SPBuiltInFieldName.Title);
+                    newslettertype = newsletterType.GetFormattedValue(SPBuiltInFieldName.Title);
                 }
 
                 // The command is logged before sending, so it is recorded even when the send then
                 // fails.
                 DataConnectorInst.LogSendingEventShort(LogEvent.CommandSentToTestsubscriber, SPWeb.CurrentUser, ddlNewsletter.SelectedItem.Text, newslettertype, Page.Request.UserHostAddress);
 
-                SendAnonymousSubscribers();
+                SendTestSubscribers();
             }
             catch (Exception oEx)
             {
@@ -1158,10 +1158,10 @@ namespace CybeTix.Newsletter
                 string subWebPartWebUrl = SubscriptionWebPartWeb.Url;
 
                 string newslettertype = string.Empty;
-                SPListItem newsletter = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
-                if (newsletter != null)
+                SPListItem newsletterType = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
+                if (newsletterType != null)
                 {
-                    newslettertype = newsletter.GetFormattedValue(SPBuiltInFieldName.Title);
+                    newslettertype = newsletterType.GetFormattedValue(SPBuiltInFieldName.Title);
                 }
 
                 // Logged on every click, even when a send already running means no new thread is
@@ -1331,7 +1331,7 @@ namespace CybeTix.Newsletter
         /// populate drop down list with Newsletters
         /// view mode = all or not sent, databind ddl
         /// </summary>
-        private void SendAnonymousNewslettertypeDropDown(DropDownList ddl, NewsletterViewMode viewMode)
+        private void FillNewsletterDropDown(DropDownList ddl, NewsletterViewMode viewMode)
         {
             // Cleared first so that switching view modes never mixes items from both queries.
             ddl.Items.Clear();
@@ -1368,24 +1368,24 @@ namespace CybeTix.Newsletter
             String newsletter = string.Empty;
 
             //Load Newsletterelement
-            SPListItem Newsletter = DataConnectorInst.GetNewsletterById(newsletterElementID);
+            SPListItem newsletterItem = DataConnectorInst.GetNewsletterById(newsletterElementID);
 
             //Load Newslettertype of the Element
-            SPListItem Newslettertype = DataConnectorInst.GetNewsletterTypeOfItem(Newsletter);
+            SPListItem newsletterType = DataConnectorInst.GetNewsletterTypeOfItem(newsletterItem);
             // A newsletter without a type has no footnote or unsubscribe target, so compiling
             // stops with an error.
-            if (Newslettertype == null)
+            if (newsletterType == null)
             {
                 throw new Exception(MailHelpers.GetResourceString("ERR_NewsletterWithoutType"));
             }
 
             // Subject in bold, then the body. The same string is used for both previews, which are
             // rendered as HTML.
-            newsletter = newsletter + "<b>" + Newsletter.GetFormattedValue("Subject") + "</b><br/><br/>";
+            newsletter = newsletter + "<b>" + newsletterItem.GetFormattedValue("Subject") + "</b><br/><br/>";
 
             if (format == NewsletterFormat.TEXT)
             {
-                newsletter += Newsletter.GetFormattedValue("BodyTEXT");
+                newsletter += newsletterItem.GetFormattedValue("BodyTEXT");
                 // Only line breaks from the text body are converted. Footnote and placeholder
                 // values are added afterwards and keep their own line breaks.
                 newsletter = newsletter.Replace("\r\n", "<br/>");
@@ -1394,12 +1394,12 @@ namespace CybeTix.Newsletter
             {
                 // Only the HTML body is decoded, so that its markup renders as HTML; the other
                 // values, placeholders included, stay encoded text.
-                newsletter += HttpUtility.HtmlDecode(Newsletter.GetFormattedValue("BodyHTML"));
+                newsletter += HttpUtility.HtmlDecode(newsletterItem.GetFormattedValue("BodyHTML"));
             }
 
-            if (Newslettertype.Fields.ContainsField("Footnote"))
+            if (newsletterType.Fields.ContainsField("Footnote"))
             {
-                newsletter = newsletter + @"<br/>" + Newslettertype.GetFormattedValue("Footnote");
+                newsletter = newsletter + @"<br/>" + newsletterType.GetFormattedValue("Footnote");
             }
 
             // search for variables and replace
@@ -1408,20 +1408,20 @@ namespace CybeTix.Newsletter
             {
                 // Values are looked up in the type, then the newsletter, then the sample
                 // subscriber, in that order.
-                newsletter = newsletter.Replace(m.Value, MailHelpers.GetPlaceholderValue(m.Value, new SPListItem[] { Newslettertype, Newsletter, sampleSPListItem }));
+                newsletter = newsletter.Replace(m.Value, MailHelpers.GetPlaceholderValue(m.Value, new SPListItem[] { newsletterType, newsletterItem, sampleSPListItem }));
             }
 
             if (format == NewsletterFormat.TEXT)
             {
                 // The link tokens are handled after the general pass. Text gets bare URLs; HTML
                 // gets anchors with resource captions.
-                newsletter = newsletter.Replace("[EditSubscriptionLink]", MailHelpers.BuildEditUrl(SubscriptionWebPartPageURL, sampleSPListItem));
-                newsletter = newsletter.Replace("[UnsubscribeLink]", MailHelpers.BuildUnsubscribeUrl(SubscriptionWebPartPageURL, sampleSPListItem, Newslettertype.ID));
+                newsletter = newsletter.Replace(NewsletterMailer.EditSubscriptionLinkToken, MailHelpers.BuildEditUrl(SubscriptionWebPartPageURL, sampleSPListItem));
+                newsletter = newsletter.Replace(NewsletterMailer.UnsubscribeLinkToken, MailHelpers.BuildUnsubscribeUrl(SubscriptionWebPartPageURL, sampleSPListItem, newsletterType.ID));
             }
             else
             {
-                newsletter = newsletter.Replace("[EditSubscriptionLink]", MailHelpers.BuildEditLink(MailHelpers.GetResourceString("EditSubscription"), SubscriptionWebPartPageURL, sampleSPListItem));
-                newsletter = newsletter.Replace("[UnsubscribeLink]", MailHelpers.BuildUnsubscribeLink(MailHelpers.GetResourceString("Unsubscribe"), SubscriptionWebPartPageURL, sampleSPListItem, Newslettertype.ID));
+                newsletter = newsletter.Replace(NewsletterMailer.EditSubscriptionLinkToken, MailHelpers.BuildEditLink(MailHelpers.GetResourceString("EditSubscription"), SubscriptionWebPartPageURL, sampleSPListItem));
+                newsletter = newsletter.Replace(NewsletterMailer.UnsubscribeLinkToken, MailHelpers.BuildUnsubscribeLink(MailHelpers.GetResourceString("Unsubscribe"), SubscriptionWebPartPageURL, sampleSPListItem, newsletterType.ID));
             }
 
             return newsletter;
@@ -1474,7 +1474,7 @@ namespace CybeTix.Newsletter
         /// Sends synchronously on the request thread to the type's test subscribers. The current
         /// user also gets one copy in text and one in HTML.
         /// </summary>
-        private void SendAnonymousSubscribers()
+        private void SendTestSubscribers()
         {
             try
             {
@@ -1485,9 +1485,9 @@ namespace CybeTix.Newsletter
 
                 // create dynamic newsletter subscribers
                 SPListItemCollection newsletterSubscribers = DataConnectorInst.GetTypeSubscribers(NewsletterItemID);
-                foreach (SPListItem itemAnonSubscriber in newsletterSubscribers)
+                foreach (SPListItem testSubscriber in newsletterSubscribers)
                 {
-                    list.Add(itemAnonSubscriber);
+                    list.Add(testSubscriber);
                 }
 
                 // The user's own copies are added only for a signed-in user with a valid email
