@@ -656,9 +656,8 @@ namespace CybeTix.Newsletter
                     switch (mode)
                     {
                         case ExecutionMode.Activate:
-                            IList<SPListItem> slaveLists;
+                            IList<SPListItem> newslettersToSend;
                             IList<SPListItem> recipients;
-                            SPListItem recipient;
                             // Without prevkey the link is a plain double opt-in activation. With
                             // prevkey it confirms a changed address: the subscriber under the old
                             // key takes over the address registered under the new key.
@@ -672,13 +671,12 @@ namespace CybeTix.Newsletter
                                     // Right after activation each newsletter the subscriber should
                                     // get now is sent to this one recipient. This is how a new
                                     // subscriber receives the current issue.
-                                    slaveLists = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
+                                    newslettersToSend = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
                                     recipients = new List<SPListItem>();
                                     recipients.Add(SubscriberListItem);
-                                    foreach (SPListItem list in slaveLists)
+                                    foreach (SPListItem newsletter in newslettersToSend)
                                     {
-                                        recipient = list;
-                                        SendingInst.SendNewsletter(recipient.ID, recipients, false, false);
+                                        SendingInst.SendNewsletter(newsletter.ID, recipients, false, false);
                                     }
                                 }
                                 else
@@ -695,13 +693,12 @@ namespace CybeTix.Newsletter
                                 if (SubscriberListItem != null)
                                 {
                                     SiteMode = Mode.EmailChangedFinished;
-                                    slaveLists = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
+                                    newslettersToSend = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
                                     recipients = new List<SPListItem>();
                                     recipients.Add(SubscriberListItem);
-                                    foreach (SPListItem list in slaveLists)
+                                    foreach (SPListItem newsletter in newslettersToSend)
                                     {
-                                        recipient = list;
-                                        SendingInst.SendNewsletter(recipient.ID, recipients, false, false);
+                                        SendingInst.SendNewsletter(newsletter.ID, recipients, false, false);
                                     }
                                 }
                                 else
@@ -929,9 +926,8 @@ namespace CybeTix.Newsletter
                         throw new Exception(MailHelpers.GetResourceString("ERR_LoginRequired"));
                     }
                 }
-                IList<SPListItem> slaveLists;
+                IList<SPListItem> newslettersToSend;
                 IList<SPListItem> recipients;
-                SPListItem recipient;
                 if (SiteMode == Mode.Subscription)
                 {
                     // With double opt-in the subscriber is stored unverified and gets an
@@ -947,13 +943,12 @@ namespace CybeTix.Newsletter
                     {
                         SubscriberListItem = DataConnectorInst.RegisterSubscriber(SPWeb.CurrentUser, email, Page.Request.UserHostAddress, controlLookup, newsletterSelection.Items, true, false);
                         SiteMode = Mode.SubscriptionFinished;
-                        slaveLists = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
+                        newslettersToSend = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
                         recipients = new List<SPListItem>();
                         recipients.Add(SubscriberListItem);
-                        foreach (SPListItem list in slaveLists)
+                        foreach (SPListItem newsletter in newslettersToSend)
                         {
-                            recipient = list;
-                            SendingInst.SendNewsletter(recipient.ID, recipients, false, false);
+                            SendingInst.SendNewsletter(newsletter.ID, recipients, false, false);
                         }
                     }
                 }
@@ -968,22 +963,21 @@ namespace CybeTix.Newsletter
                             // The new address is registered as a separate entry. The activation
                             // mail carries the existing subscriber's key, which comes back as
                             // prevkey and lets the Activate branch move the address over.
-                            SPListItem test = DataConnectorInst.RegisterSubscriber(SPWeb.CurrentUser, email, Page.Request.UserHostAddress, controlLookup, newsletterSelection.Items, false, true);
+                            SPListItem newAddressSubscriber = DataConnectorInst.RegisterSubscriber(SPWeb.CurrentUser, email, Page.Request.UserHostAddress, controlLookup, newsletterSelection.Items, false, true);
 
-                            SendingInst.SendActivationMail(test, SubscriberListItem["Key"].ToString(), ConfirmationEmailSenderEmail, ConfirmationEmailSenderName, ChangedEmailSubject, ChangedEmailBodyText);
+                            SendingInst.SendActivationMail(newAddressSubscriber, SubscriberListItem["Key"].ToString(), ConfirmationEmailSenderEmail, ConfirmationEmailSenderName, ChangedEmailSubject, ChangedEmailBodyText);
                             SiteMode = Mode.EmailChangedSubmitted;
                         }
                         else
                         {
                             SubscriberListItem = DataConnectorInst.UpdateSubscriberFromForm(SubscriberListItem, SPWeb.CurrentUser, email, Page.Request.UserHostAddress, controlLookup, newsletterSelection.Items, true);
                             SiteMode = Mode.EditSubscriptionSubmitted;
-                            slaveLists = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
+                            newslettersToSend = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
                             recipients = new List<SPListItem>();
                             recipients.Add(SubscriberListItem);
-                            foreach (SPListItem list in slaveLists)
+                            foreach (SPListItem newsletter in newslettersToSend)
                             {
-                                recipient = list;
-                                SendingInst.SendNewsletter(recipient.ID, recipients, false, false);
+                                SendingInst.SendNewsletter(newsletter.ID, recipients, false, false);
                             }
                         }
                     }
@@ -993,13 +987,12 @@ namespace CybeTix.Newsletter
                         // address, and the selection is saved at once.
                         SubscriberListItem = DataConnectorInst.UpdateSubscriberFromForm(SubscriberListItem, SPWeb.CurrentUser, email, Page.Request.UserHostAddress, controlLookup, newsletterSelection.Items, false);
                         SiteMode = Mode.EditSubscriptionSubmitted;
-                        slaveLists = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
+                        newslettersToSend = DataConnectorInst.GetSendingSubscriptionsToSend(SubscriberListItem);
                         recipients = new List<SPListItem>();
                         recipients.Add(SubscriberListItem);
-                        foreach (SPListItem list in slaveLists)
+                        foreach (SPListItem newsletter in newslettersToSend)
                         {
-                            recipient = list;
-                            SendingInst.SendNewsletter(recipient.ID, recipients, false, false);
+                            SendingInst.SendNewsletter(newsletter.ID, recipients, false, false);
                         }
                     }
                 }
@@ -1182,14 +1175,14 @@ namespace CybeTix.Newsletter
         {
             newsletterSelection.Items.Clear();
 
-            SPFieldLookupValueCollection selectedGroupItems;
+            SPFieldLookupValueCollection subscriptions;
             if (SubscriberListItem != null)
             {
-                selectedGroupItems = DataConnectorInst.GetSubscriptionLookupValues(SubscriberListItem);
+                subscriptions = DataConnectorInst.GetSubscriptionLookupValues(SubscriberListItem);
             }
             else
             {
-                selectedGroupItems = new SPFieldLookupValueCollection();
+                subscriptions = new SPFieldLookupValueCollection();
             }
             IEnumerable newsletters;
             switch (itemsToDisplay)
@@ -1242,9 +1235,9 @@ namespace CybeTix.Newsletter
                 }
                 // Marking existing subscriptions comes last, so it can only add a selection, never
                 // remove a preselected one.
-                foreach (SPFieldLookupValue groupItem in selectedGroupItems)
+                foreach (SPFieldLookupValue subscription in subscriptions)
                 {
-                    if (groupItem.LookupId.ToString() == item.Value)
+                    if (subscription.LookupId.ToString() == item.Value)
                     {
                         item.Selected = true;
                         // In Selected mode an item is added only inside this match, and the break
