@@ -1444,7 +1444,7 @@ namespace CybeTix.Newsletter
                 int NewsletterItemID = Convert.ToInt32(ItemID);
 
                 //get list with subscribers
-                SPListItemCollection newsletterSubscriber = DataConnectorInst.GetCoSubscribers(NewsletterItemID);
+                SPListItemCollection newsletterSubscriber = DataConnectorInst.GetRecipients(NewsletterItemID);
                 // An empty subscriber collection is passed on as null rather than as an empty
                 // collection.
                 if (newsletterSubscriber.Count == 0)
@@ -1484,7 +1484,7 @@ namespace CybeTix.Newsletter
                 IList<SPListItem> list = new List<SPListItem>();
 
                 // create dynamic newsletter subscribers
-                SPListItemCollection newsletterSubscribers = DataConnectorInst.GetTypeSubscribers(NewsletterItemID);
+                SPListItemCollection newsletterSubscribers = DataConnectorInst.GetTestSubscribers(NewsletterItemID);
                 foreach (SPListItem testSubscriber in newsletterSubscribers)
                 {
                     list.Add(testSubscriber);

@@ -125,7 +125,7 @@ namespace Newsletter.Mailing
 						textBody = textBody.Replace(entry.Key.ToString(), entry.Value.ToString());
 						htmlBody = htmlBody.Replace(entry.Key.ToString(), entry.Value.ToString());
 					}
-					else if (DataConnectorInst.HasSubscriberKey(entry.Key.ToString()))
+					else if (DataConnectorInst.HasSubscriberField(entry.Key.ToString()))
 					{
 						subscriberPlaceholders.Add(entry.Key);
 					}

@@ -521,10 +521,10 @@ namespace Newsletter.Mailing
         /// Unsafe updates are not enabled here; each method that saves switches the flag on around
         /// its own update.
         /// </summary>
-        internal SubscriberManager(SPWeb epw, SendingWebPart sewp)
+        internal SubscriberManager(SPWeb web, SendingWebPart sendingWebPart)
         {
-            web = epw;
-            sendingWebPart = sewp;
+            this.web = web;
+            this.sendingWebPart = sendingWebPart;
         }
         /// <summary>
         /// Must be called by the owner once it is done. The elevated web and its site are created
@@ -547,10 +547,10 @@ namespace Newsletter.Mailing
         /// </summary>
         private SPListItem GetFirstItem(SPList list, SPQuery query)
         {
-            SPListItemCollection foundSubscribers = list.GetItems(query);
-            if (foundSubscribers.Count > 0)
+            SPListItemCollection items = list.GetItems(query);
+            if (items.Count > 0)
             {
-                return foundSubscribers[0];
+                return items[0];
             }
             return null;
         }
@@ -632,7 +632,7 @@ namespace Newsletter.Mailing
         /// the newsletter's types who have not yet received this newsletter (their sendings lookup
         /// does not contain its ID) and are not test subscribers.
         /// </summary>
-        internal SPListItemCollection GetCoSubscribers(int NewsletterItemId)
+        internal SPListItemCollection GetRecipients(int NewsletterItemId)
         {
             SPListItem newsletter = GetNewsletterById(NewsletterItemId);
             SPQuery query = new SPQuery();
@@ -646,7 +646,7 @@ namespace Newsletter.Mailing
         /// Recipients of a test sending. These are only the test subscribers who are subscribed to
         /// one of the newsletter's types, with no verified or already-sent filter.
         /// </summary>
-        internal SPListItemCollection GetTypeSubscribers(int NewsletterItemId)
+        internal SPListItemCollection GetTestSubscribers(int NewsletterItemId)
         {
             SPListItem newsletter = GetNewsletterById(NewsletterItemId);
             SPQuery query = new SPQuery();
@@ -698,7 +698,7 @@ namespace Newsletter.Mailing
             }
             return null;
         }
-        internal bool HasSubscriberKey(string fieldName)
+        internal bool HasSubscriberField(string fieldName)
         {
             return MailHelpers.FieldExists(fieldName, SubscriberSPList);
         }
@@ -770,15 +770,15 @@ namespace Newsletter.Mailing
         internal IList<SPListItem> GetItemsByFormattedValue(string Key, string Value)
         {
             SPListItemCollection items = GetSubscriptionItems();
-            IList<SPListItem> SingleItem = new List<SPListItem>();
+            IList<SPListItem> matches = new List<SPListItem>();
             foreach (SPListItem item in items)
             {
                 if (item.GetFormattedValue(Key) == Value)
                 {
-                    SingleItem.Add(item);
+                    matches.Add(item);
                 }
             }
-            return SingleItem;
+            return matches;
         }
         internal string GetViewFirstField()
         {
@@ -868,31 +868,31 @@ namespace Newsletter.Mailing
         /// This lets a new subscriber receive the latest issue. The result is empty when the type
         /// list has no SendOnSubscription column.
         /// </summary>
-        internal IList<SPListItem> GetSendingSubscriptionsToSend(SPListItem comboNewsletterType)
+        internal IList<SPListItem> GetSendingSubscriptionsToSend(SPListItem subscriber)
         {
             List<SPListItem> ret = new List<SPListItem>();
             // get all newslettertypes that are selected for automtic subscription
             if (this.NewsletterTypeSPList.Fields.ContainsField(SubscriberManager.SendOnSubscriptionColumn))
             {
-                SPFieldLookupValueCollection valuesSendings = MailHelpers.ToLookupCollection(comboNewsletterType[this.SendingsLookupFieldID]);
-                IList<SPListItem> droplistSubscriptions = new List<SPListItem>();
-                foreach (SPFieldLookupValue droplistSubscription in MailHelpers.ToLookupCollection(comboNewsletterType[this.SubscriptionLookupFieldID]))
+                SPFieldLookupValueCollection valuesSendings = MailHelpers.ToLookupCollection(subscriber[this.SendingsLookupFieldID]);
+                IList<SPListItem> sendOnSubscriptionTypes = new List<SPListItem>();
+                foreach (SPFieldLookupValue subscription in MailHelpers.ToLookupCollection(subscriber[this.SubscriptionLookupFieldID]))
                 {
                     SPQuery query = new SPQuery();
                     // Keeps only the subscribed types that have SendOnSubscription set.
-                    query.Query = "<Where><And><Eq><FieldRef Name='ID'/><Value Type='Counter'>" + droplistSubscription.LookupId + "</Value></Eq><Eq><FieldRef Name='SendOnSubscription'/><Value Type='Boolean'>1</Value></Eq></And></Where>";
-                    SPListItem Newsletter = GetFirstItem(NewsletterTypeSPListEP, query);
-                    if (Newsletter != null)
+                    query.Query = "<Where><And><Eq><FieldRef Name='ID'/><Value Type='Counter'>" + subscription.LookupId + "</Value></Eq><Eq><FieldRef Name='SendOnSubscription'/><Value Type='Boolean'>1</Value></Eq></And></Where>";
+                    SPListItem newsletterType = GetFirstItem(NewsletterTypeSPListEP, query);
+                    if (newsletterType != null)
                     {
-                        droplistSubscriptions.Add(Newsletter);
+                        sendOnSubscriptionTypes.Add(newsletterType);
                     }
                 }
-                foreach (SPListItem ChosenNewsletter in droplistSubscriptions)
+                foreach (SPListItem newsletterType in sendOnSubscriptionTypes)
                 {
                     SPQuery query = new SPQuery();
                     // Sorted by SentDate descending, so GetFirstItem returns the newest sent issue
                     // of this type.
-                    query.Query = "<Where><And><Eq><FieldRef ID='{" + this.TypedeclarationLookupFieldID.ToString() + "}' LookupId='TRUE'/><Value Type='int'>" + ChosenNewsletter.ID + "</Value></Eq><IsNotNull><FieldRef Name='SentDate'/></IsNotNull></And></Where><OrderBy><FieldRef Name=\"SentDate\" Ascending=\"FALSE\" /></OrderBy>";
+                    query.Query = "<Where><And><Eq><FieldRef ID='{" + this.TypedeclarationLookupFieldID.ToString() + "}' LookupId='TRUE'/><Value Type='int'>" + newsletterType.ID + "</Value></Eq><IsNotNull><FieldRef Name='SentDate'/></IsNotNull></And></Where><OrderBy><FieldRef Name=\"SentDate\" Ascending=\"FALSE\" /></OrderBy>";
                     SPListItem newsletter = GetFirstItem(NewsletterSPListEP, query);
 
                     //Only add the newsletter if it was already sent and the subscriber has not received it yet.
@@ -906,15 +906,15 @@ namespace Newsletter.Mailing
             }
             return ret;
         }
-        internal void LogSendingEventShort(LogEvent Event, SPUser User, string NewsletterList, string NewslettertypeTitle, string IPAddress)
+        internal void LogSendingEventShort(LogEvent Event, SPUser User, string NewsletterTitle, string NewslettertypeTitle, string IPAddress)
         {
-            LogSendingEventDetailed(Event, User, NewsletterList, NewslettertypeTitle, IPAddress, string.Empty, string.Empty);
+            LogSendingEventDetailed(Event, User, NewsletterTitle, NewslettertypeTitle, IPAddress, string.Empty, string.Empty);
         }
         /// <summary>
         /// The SharePoint user is resolved only when the lookup holds exactly one user. Any lookup
         /// failure is ignored, so the entry is then written with an empty login and is not lost.
         /// </summary>
-        internal void LogSendingEventForLookup(LogEvent Event, SPFieldLookupValueCollection Users, string NewsletterList, string NewslettertypeTitle, string IPAddress, string email, string Additional)
+        internal void LogSendingEventForLookup(LogEvent Event, SPFieldLookupValueCollection Users, string NewsletterTitle, string NewslettertypeTitle, string IPAddress, string email, string Additional)
         {
             SPUser User = null;
             if (Users.Count == 1)
@@ -927,9 +927,9 @@ namespace Newsletter.Mailing
                 {
                 }
             }
-            LogSendingEventDetailed(Event, User, NewsletterList, NewslettertypeTitle, IPAddress, email, Additional);
+            LogSendingEventDetailed(Event, User, NewsletterTitle, NewslettertypeTitle, IPAddress, email, Additional);
         }
-        internal void LogSendingEventDetailed(LogEvent Event, SPUser User, string NewsletterList, string NewslettertypeTitle, string IPAddress, string email, string Additional)
+        internal void LogSendingEventDetailed(LogEvent Event, SPUser User, string NewsletterTitle, string NewslettertypeTitle, string IPAddress, string email, string Additional)
         {
             // Returns early when sending logging is off, before any user data is read.
             if (this.SendingWebPart.LogSending == false)
@@ -941,13 +941,13 @@ namespace Newsletter.Mailing
             {
                 login = User.LoginName;
             }
-            WriteSendingLog(Event, login, NewsletterList, NewslettertypeTitle, IPAddress, email, Additional);
+            WriteSendingLog(Event, login, NewsletterTitle, NewslettertypeTitle, IPAddress, email, Additional);
         }
         /// <summary>
         /// Writes a log entry only for the three sending events. Any other event returns before
         /// Update, so nothing is saved.
         /// </summary>
-        internal void WriteSendingLog(LogEvent Event, string Login, string NewsletterList, string NewslettertypeTitle, string IPAddress, string email, string Additional)
+        internal void WriteSendingLog(LogEvent Event, string Login, string NewsletterTitle, string NewslettertypeTitle, string IPAddress, string email, string Additional)
         {
             if (this.SendingWebPart.LogSending == false)
             {
@@ -975,7 +975,7 @@ namespace Newsletter.Mailing
             // The titles arrive HTML-encoded from the page and are decoded so the log stores plain
             // text, for example "A &amp; B" becomes "A & B".
             newItem[SubscriberManager.NewsletterTypeFieldName] = System.Web.HttpUtility.HtmlDecode(NewslettertypeTitle);
-            newItem[SubscriberManager.NewsletterFieldName] = System.Web.HttpUtility.HtmlDecode(NewsletterList);
+            newItem[SubscriberManager.NewsletterFieldName] = System.Web.HttpUtility.HtmlDecode(NewsletterTitle);
             // The category text must match the filter of the sending log view built in
             // CreateLoggingSendingView, or the entry will not appear there.
             newItem[SubscriberManager.CategoryColumn] = MailHelpers.GetResourceString("LoggingCategorySending");
@@ -1046,20 +1046,20 @@ namespace Newsletter.Mailing
         /// Removes one newsletter-type ID from the subscriber's subscriptions and saves the item.
         /// Returns null when no item has the key; other IDs are kept in their order.
         /// </summary>
-        internal SPListItem RemoveSubscriptionOfSubscriber(string Key, int NewsletterItemID)
+        internal SPListItem RemoveSubscriptionOfSubscriber(string Key, int NewsletterTypeID)
         {
             SPListItem subscriber = FindSubscriberByKey(Key);
             if (subscriber != null)
             {
-                SPFieldLookupValueCollection slvc = new SPFieldLookupValueCollection();
+                SPFieldLookupValueCollection remaining = new SPFieldLookupValueCollection();
                 foreach (SPFieldLookupValue lookupValue in (SPFieldLookupValueCollection)subscriber[this.SubscriptionLookupFieldID])
                 {
-                    if (lookupValue.LookupId != NewsletterItemID)
+                    if (lookupValue.LookupId != NewsletterTypeID)
                     {
-                        slvc.Add(lookupValue);
+                        remaining.Add(lookupValue);
                     }
                 }
-                subscriber[this.SubscriptionLookupFieldID] = slvc;
+                subscriber[this.SubscriptionLookupFieldID] = remaining;
                 subscriber.Web.AllowUnsafeUpdates = true;
                 subscriber.Update();
                 subscriber.Web.AllowUnsafeUpdates = false;
@@ -1418,8 +1418,7 @@ namespace Newsletter.Mailing
             }
             // verified == true forces verification. A null or false value leaves the state set
             // above.
-            if (verified != null &&
-                verified == true)
+            if (verified == true)
             {
                 newsubscriber[SubscriberManager.VerifiedColumn] = true;
             }
@@ -1482,12 +1481,10 @@ namespace Newsletter.Mailing
             SPFieldLookupValueCollection newSubscriptions = (SPFieldLookupValueCollection)newSubscriber[this.SubscriptionLookupFieldID] ?? new SPFieldLookupValueCollection();
             foreach (SPFieldLookupValue oldSubscription in oldSubscriptions)
             {
-                SPFieldLookupValue soldSubscription = oldSubscription;
                 bool found = false;
                 foreach (SPFieldLookupValue newSubscription in newSubscriptions)
                 {
-                    SPFieldLookupValue snewSubscription = newSubscription;
-                    if (soldSubscription.LookupId == snewSubscription.LookupId)
+                    if (oldSubscription.LookupId == newSubscription.LookupId)
                     {
                         found = true;
                         break;
@@ -1499,20 +1496,17 @@ namespace Newsletter.Mailing
                     LogSubscriptionEventDetailed(LogEvent.SubscriberUnsubscribed
                         , user
                         , newSubscriber.GetFormattedValue(SubscriberManager.EmailFieldName)
-                        , IPAddress, soldSubscription.LookupValue
+                        , IPAddress, oldSubscription.LookupValue
                         , newSubscriber.GetFormattedValue(SubscriberManager.FormatColumn));
                 }
-                found = false;
             }
 
             foreach (SPFieldLookupValue newSubscription in newSubscriptions)
             {
-                SPFieldLookupValue snewSubscription = newSubscription;
                 bool found = false;
                 foreach (SPFieldLookupValue oldSubscription in oldSubscriptions)
                 {
-                    SPFieldLookupValue soldSubscription = oldSubscription;
-                    if (snewSubscription.LookupId == soldSubscription.LookupId)
+                    if (newSubscription.LookupId == oldSubscription.LookupId)
                     {
                         found = true;
                         break;
@@ -1524,10 +1518,9 @@ namespace Newsletter.Mailing
                     LogSubscriptionEventDetailed(LogEvent.SubscriberSubscribed
                         , user
                         , newSubscriber.GetFormattedValue(SubscriberManager.EmailFieldName)
-                        , IPAddress, snewSubscription.LookupValue
+                        , IPAddress, newSubscription.LookupValue
                         , newSubscriber.GetFormattedValue(SubscriberManager.FormatColumn));
                 }
-                found = false;
             }
         }
         /// <summary>
@@ -1916,17 +1909,17 @@ namespace Newsletter.Mailing
         {
             ValidateSubscriberFields();
             ValidateNewsletterTypeFields();
-            SPField TypedeclarationField = EnsureLookupField(
+            SPField lookupField = EnsureLookupField(
                 SubscriberSPList
                 , NewsletterTypeSPList
                 , this.SubscriptionLookupFieldID
                 , MailHelpers.GetResourceString("FIELD_SubscriberSubscriptions")
                 , "Title");
-            if (TypedeclarationField != null && this.identificationHandler != null)
+            if (lookupField != null && this.identificationHandler != null)
             {
-                identificationHandler(this, new SPObjectIdentification(SPObject.SubscriptionLookupField, TypedeclarationField.Id, TypedeclarationField.Title));
+                identificationHandler(this, new SPObjectIdentification(SPObject.SubscriptionLookupField, lookupField.Id, lookupField.Title));
             }
-            TypedeclarationField = EnsureLookupFieldWithOptions(
+            lookupField = EnsureLookupFieldWithOptions(
                 NewsletterSPList
                 , this.NewsletterTypeSPList
                 , this.TypedeclarationLookupFieldID
@@ -1934,15 +1927,15 @@ namespace Newsletter.Mailing
                 , "Title"
                 , true
                 , false);
-            if (TypedeclarationField != null && this.identificationHandler != null)
+            if (lookupField != null && this.identificationHandler != null)
             {
-                identificationHandler(this, new SPObjectIdentification(SPObject.TypedeclarationLookupField, TypedeclarationField.Id, TypedeclarationField.Title));
+                identificationHandler(this, new SPObjectIdentification(SPObject.TypedeclarationLookupField, lookupField.Id, lookupField.Title));
             }
             ValidateNewsletterFields();
-            TypedeclarationField = EnsureLookupField(SubscriberSPList, NewsletterSPList, this.SendingsLookupFieldID, MailHelpers.GetResourceString("FIELD_SubscriberSendings"), "Title");
-            if (TypedeclarationField != null && this.identificationHandler != null)
+            lookupField = EnsureLookupField(SubscriberSPList, NewsletterSPList, this.SendingsLookupFieldID, MailHelpers.GetResourceString("FIELD_SubscriberSendings"), "Title");
+            if (lookupField != null && this.identificationHandler != null)
             {
-                identificationHandler(this, new SPObjectIdentification(SPObject.SendingsLookupField, TypedeclarationField.Id, TypedeclarationField.Title));
+                identificationHandler(this, new SPObjectIdentification(SPObject.SendingsLookupField, lookupField.Id, lookupField.Title));
             }
             // The log list is checked only when logging is turned on.
             if (this.Logging)
