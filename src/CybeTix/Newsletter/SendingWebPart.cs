@@ -743,7 +743,7 @@ namespace CybeTix.Newsletter
                 // Reading the property forces the subscription page web to be resolved. A bad page
                 // URL therefore fails here, before the schema is touched, and ends up in
                 // ErrorMessage.
-                string test = SubscriptionWebPartWeb.Url;
+                _ = SubscriptionWebPartWeb.Url;
 
                 // Called on every load, so the lists and fields are checked before any button
                 // handler uses them.
@@ -1155,7 +1155,7 @@ namespace CybeTix.Newsletter
 
                 // Resolves the subscription page on the request thread, so a bad URL is reported
                 // to the editor instead of failing later inside the background thread.
-                string subWebPartWebUrl = SubscriptionWebPartWeb.Url;
+                _ = SubscriptionWebPartWeb.Url;
 
                 string newslettertype = string.Empty;
                 SPListItem newsletterType = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
