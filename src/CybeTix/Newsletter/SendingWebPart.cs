@@ -1120,10 +1120,10 @@ namespace CybeTix.Newsletter
                 string newslettertype = string.Empty;
                 // Looks up the type of the selected newsletter only to write its title into the
                 // log. If no type is found, an empty title is logged.
-                SPListItem newsletterType = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
-                if (newsletterType != null)
+                SPListItem newsletterTypeItem = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
+                if (newsletterTypeItem != null)
                 {
-                    newslettertype = newsletterType.GetFormattedValue(SPBuiltInFieldName.Title);
+                    newslettertype = newsletterTypeItem.GetFormattedValue(SPBuiltInFieldName.Title);
                 }
 
                 // The command is logged before sending, so it is recorded even when the send then
@@ -1158,10 +1158,10 @@ namespace CybeTix.Newsletter
                 _ = SubscriptionWebPartWeb.Url;
 
                 string newslettertype = string.Empty;
-                SPListItem newsletterType = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
-                if (newsletterType != null)
+                SPListItem newsletterTypeItem = DataConnectorInst.GetNewsletterTypeOfItem(DataConnectorInst.GetNewsletterById(Convert.ToInt32(ddlNewsletter.SelectedValue)));
+                if (newsletterTypeItem != null)
                 {
-                    newslettertype = newsletterType.GetFormattedValue(SPBuiltInFieldName.Title);
+                    newslettertype = newsletterTypeItem.GetFormattedValue(SPBuiltInFieldName.Title);
                 }
 
                 // Logged on every click, even when a send already running means no new thread is
@@ -1371,10 +1371,10 @@ namespace CybeTix.Newsletter
             SPListItem newsletterItem = DataConnectorInst.GetNewsletterById(newsletterElementID);
 
             //Load Newslettertype of the Element
-            SPListItem newsletterType = DataConnectorInst.GetNewsletterTypeOfItem(newsletterItem);
+            SPListItem newsletterTypeItem = DataConnectorInst.GetNewsletterTypeOfItem(newsletterItem);
             // A newsletter without a type has no footnote or unsubscribe target, so compiling
             // stops with an error.
-            if (newsletterType == null)
+            if (newsletterTypeItem == null)
             {
                 throw new Exception(MailHelpers.GetResourceString("ERR_NewsletterWithoutType"));
             }
@@ -1397,9 +1397,9 @@ namespace CybeTix.Newsletter
                 newsletter += HttpUtility.HtmlDecode(newsletterItem.GetFormattedValue("BodyHTML"));
             }
 
-            if (newsletterType.Fields.ContainsField("Footnote"))
+            if (newsletterTypeItem.Fields.ContainsField("Footnote"))
             {
-                newsletter = newsletter + @"<br/>" + newsletterType.GetFormattedValue("Footnote");
+                newsletter = newsletter + @"<br/>" + newsletterTypeItem.GetFormattedValue("Footnote");
             }
 
             // search for variables and replace
@@ -1408,7 +1408,7 @@ namespace CybeTix.Newsletter
             {
                 // Values are looked up in the type, then the newsletter, then the sample
                 // subscriber, in that order.
-                newsletter = newsletter.Replace(m.Value, MailHelpers.GetPlaceholderValue(m.Value, new SPListItem[] { newsletterType, newsletterItem, sampleSPListItem }));
+                newsletter = newsletter.Replace(m.Value, MailHelpers.GetPlaceholderValue(m.Value, new SPListItem[] { newsletterTypeItem, newsletterItem, sampleSPListItem }));
             }
 
             if (format == NewsletterFormat.TEXT)
@@ -1416,12 +1416,12 @@ namespace CybeTix.Newsletter
                 // The link tokens are handled after the general pass. Text gets bare URLs; HTML
                 // gets anchors with resource captions.
                 newsletter = newsletter.Replace(NewsletterMailer.EditSubscriptionLinkToken, MailHelpers.BuildEditUrl(SubscriptionWebPartPageURL, sampleSPListItem));
-                newsletter = newsletter.Replace(NewsletterMailer.UnsubscribeLinkToken, MailHelpers.BuildUnsubscribeUrl(SubscriptionWebPartPageURL, sampleSPListItem, newsletterType.ID));
+                newsletter = newsletter.Replace(NewsletterMailer.UnsubscribeLinkToken, MailHelpers.BuildUnsubscribeUrl(SubscriptionWebPartPageURL, sampleSPListItem, newsletterTypeItem.ID));
             }
             else
             {
                 newsletter = newsletter.Replace(NewsletterMailer.EditSubscriptionLinkToken, MailHelpers.BuildEditLink(MailHelpers.GetResourceString("EditSubscription"), SubscriptionWebPartPageURL, sampleSPListItem));
-                newsletter = newsletter.Replace(NewsletterMailer.UnsubscribeLinkToken, MailHelpers.BuildUnsubscribeLink(MailHelpers.GetResourceString("Unsubscribe"), SubscriptionWebPartPageURL, sampleSPListItem, newsletterType.ID));
+                newsletter = newsletter.Replace(NewsletterMailer.UnsubscribeLinkToken, MailHelpers.BuildUnsubscribeLink(MailHelpers.GetResourceString("Unsubscribe"), SubscriptionWebPartPageURL, sampleSPListItem, newsletterTypeItem.ID));
             }
 
             return newsletter;
